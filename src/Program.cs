@@ -45,7 +45,7 @@ namespace AutoPrintAgent
                         // A copies value that is not numeric falls back to 1. The clamp then
                         // forces it into 1..999, so "0" becomes 1 and "5000" becomes 999.
                         int copies = int.TryParse(args[3], out int c) ? c : 1;
-                        copies = Math.Clamp(copies, 1, 999);
+                        copies = Math.Max(1, Math.Min(copies, 999));
 
                         PrintService.PrintFile(filePath, printerName, copies);
                         // Callers read stdout, so success and failure are each reported as a

@@ -115,7 +115,7 @@ namespace AutoPrintAgent.Services
 
                     if (enabled)
                     {
-                        string exePath = Environment.ProcessPath ?? Application.ExecutablePath;
+                        string exePath = System.Reflection.Assembly.GetEntryAssembly()?.Location ?? Application.ExecutablePath;
                         // The path is quoted so that paths with spaces survive. --minimized makes
                         // the agent start hidden at logon.
                         key.SetValue("AutoPrintAgent", $"\"{exePath}\" --minimized");

@@ -1,8 +1,10 @@
 using System;
+using System.Collections.Generic;
 using System.Drawing;
 using System.IO;
 using System.IO.Pipes;
 using System.Threading;
+using System.Threading.Tasks;
 using System.Windows.Forms;
 using AutoPrintAgent.Services;
 
@@ -17,6 +19,13 @@ namespace AutoPrintAgent
     {
         private readonly NotifyIcon trayIcon;
         private readonly uint showDashboardMessage;
+        private readonly TextBox tokenBox = new TextBox { UseSystemPasswordChar = true };
+        private readonly TextBox urlBox = new TextBox();
+        private readonly Label statusLabel = new Label { Text = "Connecting..." };
+        private readonly ListBox printerList = new ListBox { Height = 100 };
+        // The names behind printerList's items, which mark the default printer.
+        private readonly List<string> printerNames = new List<string>();
+        private readonly Label printerStatusLabel = new Label();
         // False until the window is first asked to show, so a minimized start opens no window.
         private bool allowVisible;
         private bool exiting;
@@ -42,6 +51,27 @@ namespace AutoPrintAgent
             trayIcon = new NotifyIcon { Icon = SystemIcons.Application, Text = "Prinedor Agent", ContextMenuStrip = trayMenu, Visible = true };
             trayIcon.DoubleClick += (s, e) => ShowDashboard();
 
+            tokenBox.Text = ConfigService.GetToken();
+            urlBox.Text = ConfigService.GetBaseUrl();
+            var autoStartBox = new CheckBox { Text = "Start with Windows", Checked = ConfigService.IsAutoStartEnabled() };
+            autoStartBox.CheckedChanged += (s, e) => ConfigService.SetAutoStart(autoStartBox.Checked);
+            Place(new Label { Text = "Agent token" }, 12, 15, 90);
+            Place(tokenBox, 105, 12, 300);
+            Place(new Label { Text = "Server URL" }, 12, 45, 90);
+            Place(urlBox, 105, 42, 300);
+            Place(new Button { Text = "Save" }, 415, 40, 90).Click += async (s, e) => await SaveSettingsAsync();
+            Place(autoStartBox, 105, 70, 200);
+            Place(statusLabel, 12, 98, 490);
+            Place(printerList, 12, 125, 385);
+            Place(new Button { Text = "Sync" }, 415, 125, 90).Click += async (s, e) => await SyncPrintersAsync();
+            Place(new Button { Text = "Test print" }, 415, 160, 90).Click += async (s, e) => await TestPrintAsync();
+            Place(printerStatusLabel, 12, 230, 490);
+            LoadPrinters();
+
+            var heartbeatTimer = new System.Windows.Forms.Timer { Interval = 30000 };
+            heartbeatTimer.Tick += async (s, e) => await SendHeartbeatAsync();
+            heartbeatTimer.Start();
+
             try
             {
                 showDashboardMessage = NativeMethods.RegisterWindowMessage("AutoPrintAgent_ShowDashboard");
@@ -52,6 +82,87 @@ namespace AutoPrintAgent
             }
 
             new Thread(ListenForShowSignals) { IsBackground = true }.Start();
+        }
+
+        private T Place<T>(T control, int x, int y, int width) where T : Control
+        {
+            control.SetBounds(x, y, width, control.Height);
+            Controls.Add(control);
+            return control;
+        }
+
+        private async Task SaveSettingsAsync()
+        {
+            ConfigService.SaveConfig(tokenBox.Text, urlBox.Text);
+            urlBox.Text = ConfigService.GetBaseUrl();
+            await SendHeartbeatAsync();
+            await SyncPrintersAsync();
+        }
+
+        private async Task SendHeartbeatAsync()
+        {
+            try
+            {
+                await ApiService.SendHeartbeatAsync();
+                statusLabel.Text = "Online";
+            }
+            catch (Exception ex)
+            {
+                statusLabel.Text = "Offline: " + ex.Message;
+                Logger.Log("Heartbeat failed: " + ex.Message);
+            }
+        }
+
+        private void LoadPrinters()
+        {
+            printerNames.Clear();
+            printerList.Items.Clear();
+            try
+            {
+                string defaultPrinter = PrinterDiscoveryService.GetDefaultPrinterName();
+                foreach (var name in PrinterDiscoveryService.GetInstalledPrinterNames())
+                {
+                    printerNames.Add(name);
+                    printerList.Items.Add(name.Equals(defaultPrinter, StringComparison.OrdinalIgnoreCase) ? name + " (default)" : name);
+                }
+            }
+            catch (Exception ex)
+            {
+                printerStatusLabel.Text = "Printers could not be read: " + ex.Message;
+            }
+        }
+
+        private async Task SyncPrintersAsync()
+        {
+            LoadPrinters();
+            try
+            {
+                printerStatusLabel.Text = $"Synced {await ApiService.SyncPrintersAsync()} printer(s)";
+            }
+            catch (Exception ex)
+            {
+                printerStatusLabel.Text = "Sync failed: " + ex.Message;
+                Logger.Log("Printer sync failed: " + ex.Message);
+            }
+        }
+
+        private async Task TestPrintAsync()
+        {
+            if (printerList.SelectedIndex < 0)
+            {
+                printerStatusLabel.Text = "Select a printer first";
+                return;
+            }
+            string printer = printerNames[printerList.SelectedIndex];
+            try
+            {
+                await PrintJobService.RunAgentCommandAsync("test-print", printer);
+                printerStatusLabel.Text = "Test page sent to " + printer;
+            }
+            catch (Exception ex)
+            {
+                printerStatusLabel.Text = "Test print failed: " + ex.Message;
+            }
         }
 
         private void ShowDashboard()
@@ -88,6 +199,12 @@ namespace AutoPrintAgent
                     Thread.Sleep(1000);
                 }
             }
+        }
+
+        protected override void OnHandleCreated(EventArgs e)
+        {
+            base.OnHandleCreated(e);
+            _ = SendHeartbeatAsync();
         }
 
         protected override void SetVisibleCore(bool value)

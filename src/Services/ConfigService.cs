@@ -109,7 +109,7 @@ namespace AutoPrintAgent.Services
             {
                 // Only the per-user Run key is written. A machine-wide entry found by
                 // IsAutoStartEnabled is never removed here.
-                using (RegistryKey? key = Registry.CurrentUser.OpenSubKey(@"Software\Microsoft\Windows\CurrentVersion\Run", true))
+                using (RegistryKey? key = Registry.CurrentUser.CreateSubKey(@"Software\Microsoft\Windows\CurrentVersion\Run"))
                 {
                     if (key == null) return;
 

@@ -26,6 +26,12 @@ namespace AutoPrintAgent
         // The names behind printerList's items, which mark the default printer.
         private readonly List<string> printerNames = new List<string>();
         private readonly Label printerStatusLabel = new Label();
+        private readonly Label jobStatusLabel = new Label { Text = "No job printed yet" };
+        private bool jobRunning;
+        private readonly Label orderLabel = new Label { Text = "No pending order", Height = 60 };
+        private readonly TextBox reasonBox = new TextBox();
+        // The order on the panel; while one is shown, no other is polled for.
+        private OrderResponse? shownOrder;
         // False until the window is first asked to show, so a minimized start opens no window.
         private bool allowVisible;
         private bool exiting;
@@ -66,11 +72,23 @@ namespace AutoPrintAgent
             Place(new Button { Text = "Sync" }, 415, 125, 90).Click += async (s, e) => await SyncPrintersAsync();
             Place(new Button { Text = "Test print" }, 415, 160, 90).Click += async (s, e) => await TestPrintAsync();
             Place(printerStatusLabel, 12, 230, 490);
+            Place(jobStatusLabel, 12, 260, 490);
+            Place(orderLabel, 12, 290, 490);
+            Place(new Label { Text = "Reason" }, 12, 358, 90);
+            Place(reasonBox, 105, 355, 200);
+            Place(new Button { Text = "Accept" }, 315, 354, 90).Click += async (s, e) => await DecideOrderAsync("ACCEPTED");
+            Place(new Button { Text = "Reject" }, 415, 354, 90).Click += async (s, e) => await DecideOrderAsync("REJECTED");
             LoadPrinters();
 
             var heartbeatTimer = new System.Windows.Forms.Timer { Interval = 30000 };
             heartbeatTimer.Tick += async (s, e) => await SendHeartbeatAsync();
             heartbeatTimer.Start();
+            var jobTimer = new System.Windows.Forms.Timer { Interval = 5000 };
+            jobTimer.Tick += async (s, e) => await PollJobAsync();
+            jobTimer.Start();
+            var orderTimer = new System.Windows.Forms.Timer { Interval = 10000 };
+            orderTimer.Tick += async (s, e) => await PollOrderAsync();
+            orderTimer.Start();
 
             try
             {
@@ -134,6 +152,12 @@ namespace AutoPrintAgent
 
         private async Task SyncPrintersAsync()
         {
+            Place(jobStatusLabel, 12, 260, 490);
+            Place(orderLabel, 12, 290, 490);
+            Place(new Label { Text = "Reason" }, 12, 358, 90);
+            Place(reasonBox, 105, 355, 200);
+            Place(new Button { Text = "Accept" }, 315, 354, 90).Click += async (s, e) => await DecideOrderAsync("ACCEPTED");
+            Place(new Button { Text = "Reject" }, 415, 354, 90).Click += async (s, e) => await DecideOrderAsync("REJECTED");
             LoadPrinters();
             try
             {
@@ -162,6 +186,61 @@ namespace AutoPrintAgent
             catch (Exception ex)
             {
                 printerStatusLabel.Text = "Test print failed: " + ex.Message;
+            }
+        }
+
+        private async Task PollJobAsync()
+        {
+            if (jobRunning) return;
+            jobRunning = true;
+            try
+            {
+                string? result = await PrintJobService.ProcessNextJobAsync();
+                if (result != null)
+                {
+                    jobStatusLabel.Text = "Last job: " + result;
+                    Logger.Log(result);
+                }
+            }
+            catch (Exception ex)
+            {
+                Logger.Log("Job poll failed: " + ex.Message);
+            }
+            finally
+            {
+                jobRunning = false;
+            }
+        }
+
+        private async Task PollOrderAsync()
+        {
+            if (shownOrder != null) return;
+            try
+            {
+                var order = await ApiService.PollForPendingOrderAsync();
+                if (order == null) return;
+                shownOrder = order;
+                orderLabel.Text = $"Order {order.OrderNumber}: amount {order.Amount}, paid by {order.PaymentMethod}, UPI reference {order.UpiRefNumber}\n{order.FilesCount} file(s), {order.TotalPages} page(s)";
+            }
+            catch (Exception ex)
+            {
+                Logger.Log("Order poll failed: " + ex.Message);
+            }
+        }
+
+        private async Task DecideOrderAsync(string status)
+        {
+            if (shownOrder?.Id == null) return;
+            try
+            {
+                await ApiService.UpdateOrderStatusAsync(shownOrder.Id, status, status == "REJECTED" ? reasonBox.Text : null);
+                shownOrder = null;
+                orderLabel.Text = "No pending order";
+                reasonBox.Clear();
+            }
+            catch (Exception ex)
+            {
+                orderLabel.Text += "\nUpdate failed: " + ex.Message;
             }
         }
 

@@ -4,7 +4,8 @@ job files' downloads. Usage: python3 stubs/server.py QUEUE.json [PORT]  (PORT 0 
 
 QUEUE.json, re-read on each request, holds {"token": ..., "jobs": [...], "orders": [...]}; a
 job's files name a "file" relative to QUEUE.json, served under /files/. The first stdout line
-gives the address; then each request handled is one JSON line: method, path, status, body.
+gives the address; then each request handled is one JSON line: method, path, status, the body
+received and the JSON reply.
 """
 import json, os, sys, uuid
 from http.server import BaseHTTPRequestHandler, ThreadingHTTPServer
@@ -30,11 +31,11 @@ class Handler(BaseHTTPRequestHandler):
         length = int(self.headers.get("Content-Length") or 0)
         body = json.loads(self.rfile.read(length) or "null")
         if self.path.startswith("/files/"):
-            status, reply = self.serve_file()
+            status, reply = self.serve_file(), None
         else:
             status, reply = self.route(body, load_queue())
             self.reply(status, b"" if reply is None else json.dumps(reply).encode())
-        print(json.dumps({"method": self.command, "path": self.path, "status": status, "body": body}), flush=True)
+        print(json.dumps({"method": self.command, "path": self.path, "status": status, "body": body, "reply": reply}), flush=True)
 
     def route(self, body, queue):
         if self.headers.get("Authorization") != "Bearer " + queue["token"]:
@@ -74,10 +75,10 @@ class Handler(BaseHTTPRequestHandler):
         path = os.path.join(queue_dir, self.path[len("/files/"):])
         if not os.path.isfile(path):
             self.reply(404, b"")
-            return 404, None
+            return 404
         with open(path, "rb") as f:
             self.reply(200, f.read())
-        return 200, None
+        return 200
 
     def reply(self, status, data):
         self.send_response(status)

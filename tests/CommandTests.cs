@@ -16,7 +16,7 @@ namespace AutoPrintAgent.Tests
     {
         private const string Queue = "PDF";
         private static readonly string Exe = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "AutoPrintAgent.exe");
-        private static readonly string Pdf = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "two-pages.pdf");
+        internal static readonly string Pdf = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "two-pages.pdf");
 
         private static string Run(string file, params string[] args)
         {

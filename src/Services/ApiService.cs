@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Generic;
+using System.IO;
 using System.Net.Http;
 using System.Text;
 using System.Threading.Tasks;
@@ -219,6 +220,24 @@ namespace AutoPrintAgent.Services
             };
             req.Content = new StringContent(JsonConvert.SerializeObject(payload), Encoding.UTF8, "application/json");
             await client.SendAsync(req);
+        }
+
+        /// <summary>
+        /// Saves a job file to destinationPath. A relative URL goes to the configured server with
+        /// the token; an absolute one is fetched as it is, so the token never reaches another host.
+        /// </summary>
+        public static async Task DownloadFileAsync(string url, string destinationPath)
+        {
+            bool isAbsolute = Uri.TryCreate(url, UriKind.Absolute, out var uri) && (uri.Scheme == Uri.UriSchemeHttp || uri.Scheme == Uri.UriSchemeHttps);
+            var req = isAbsolute ? new HttpRequestMessage(HttpMethod.Get, uri) : CreateRequest(HttpMethod.Get, url);
+            var response = await client.SendAsync(req);
+            if (!response.IsSuccessStatusCode)
+            {
+                var txt = await response.Content.ReadAsStringAsync();
+                throw new Exception($"Server returned {(int)response.StatusCode}: {txt}");
+            }
+            using var file = File.Create(destinationPath);
+            await response.Content.CopyToAsync(file);
         }
 
         // --- QUEUE MONITORING ---

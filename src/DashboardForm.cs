@@ -152,12 +152,6 @@ namespace AutoPrintAgent
 
         private async Task SyncPrintersAsync()
         {
-            Place(jobStatusLabel, 12, 260, 490);
-            Place(orderLabel, 12, 290, 490);
-            Place(new Label { Text = "Reason" }, 12, 358, 90);
-            Place(reasonBox, 105, 355, 200);
-            Place(new Button { Text = "Accept" }, 315, 354, 90).Click += async (s, e) => await DecideOrderAsync("ACCEPTED");
-            Place(new Button { Text = "Reject" }, 415, 354, 90).Click += async (s, e) => await DecideOrderAsync("REJECTED");
             LoadPrinters();
             try
             {

@@ -35,6 +35,7 @@ namespace AutoPrintAgent
         // False until the window is first asked to show, so a minimized start opens no window.
         private bool allowVisible;
         private bool exiting;
+        private readonly List<System.Threading.Timer> timers = new List<System.Threading.Timer>();
 
         public DashboardForm(bool startMinimized)
         {
@@ -80,15 +81,6 @@ namespace AutoPrintAgent
             Place(new Button { Text = "Reject" }, 415, 354, 90).Click += async (s, e) => await DecideOrderAsync("REJECTED");
             LoadPrinters();
 
-            var heartbeatTimer = new System.Windows.Forms.Timer { Interval = 30000 };
-            heartbeatTimer.Tick += async (s, e) => await SendHeartbeatAsync();
-            heartbeatTimer.Start();
-            var jobTimer = new System.Windows.Forms.Timer { Interval = 5000 };
-            jobTimer.Tick += async (s, e) => await PollJobAsync();
-            jobTimer.Start();
-            var orderTimer = new System.Windows.Forms.Timer { Interval = 10000 };
-            orderTimer.Tick += async (s, e) => await PollOrderAsync();
-            orderTimer.Start();
 
             try
             {
@@ -107,6 +99,23 @@ namespace AutoPrintAgent
             control.SetBounds(x, y, width, control.Height);
             Controls.Add(control);
             return control;
+        }
+
+        // Thread timers whose ticks run on the UI thread: under Mono, a WinForms timer does not
+        // tick while the main form has never been shown, as after a minimized start.
+        private void StartTimer(int interval, Func<Task> tick)
+        {
+            timers.Add(new System.Threading.Timer(_ =>
+            {
+                try
+                {
+                    BeginInvoke(tick);
+                }
+                catch (InvalidOperationException)
+                {
+                    // The form is being disposed at exit.
+                }
+            }, null, interval, interval));
         }
 
         private async Task SaveSettingsAsync()
@@ -278,6 +287,9 @@ namespace AutoPrintAgent
         {
             base.OnHandleCreated(e);
             _ = SendHeartbeatAsync();
+            StartTimer(30000, SendHeartbeatAsync);
+            StartTimer(5000, PollJobAsync);
+            StartTimer(10000, PollOrderAsync);
         }
 
         protected override void SetVisibleCore(bool value)
@@ -311,7 +323,11 @@ namespace AutoPrintAgent
 
         protected override void Dispose(bool disposing)
         {
-            if (disposing) trayIcon.Dispose();
+            if (disposing)
+            {
+                trayIcon.Dispose();
+                foreach (var timer in timers) timer.Dispose();
+            }
             base.Dispose(disposing);
         }
     }

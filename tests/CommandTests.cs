@@ -66,6 +66,7 @@ namespace AutoPrintAgent.Tests
             Assert.Equal("http://localhost:3000", ConfigService.NormalizeBaseUrl("  "));
             Assert.Equal("http://localhost:3000", ConfigService.NormalizeBaseUrl("not a url"));
             Assert.Equal("http://localhost:8080", ConfigService.NormalizeBaseUrl(" http://localhost:8080/ "));
+            Assert.Equal("http://[::1]:3000", ConfigService.NormalizeBaseUrl("http://[::1]:3000/"));
             Assert.Equal("https://print.example.com", ConfigService.NormalizeBaseUrl("http://print.example.com/"));
             Assert.Equal("https://print.example.com:8443/api", ConfigService.NormalizeBaseUrl("http://print.example.com:8443/api/"));
             Assert.Equal("https://print.example.com", ConfigService.NormalizeBaseUrl("https://print.example.com"));

@@ -55,7 +55,7 @@ namespace AutoPrintAgent.Services
             var trimmed = url.Trim();
             if (System.Uri.TryCreate(trimmed, UriKind.Absolute, out var uri))
             {
-                bool isLocal = uri.Host.Equals("localhost", StringComparison.OrdinalIgnoreCase) || uri.Host == "127.0.0.1" || uri.Host == "::1";
+                bool isLocal = uri.Host.Equals("localhost", StringComparison.OrdinalIgnoreCase) || uri.Host == "127.0.0.1" || uri.Host == "[::1]";
                 if (!isLocal && uri.Scheme == Uri.UriSchemeHttp)
                 {
                     var builder = new System.UriBuilder(uri)

@@ -197,8 +197,7 @@ namespace AutoPrintAgent.Services
             var content = await response.Content.ReadAsStringAsync();
 
             // Parse the full job response with top-level leaseToken and multi-file array
-            var parsed = JsonConvert.DeserializeObject<JobResponse>(content);
-            return parsed;
+            return JsonConvert.DeserializeObject<JobResponse>(content);
         }
 
         /// <summary>

@@ -53,12 +53,12 @@ namespace AutoPrintAgent.Services
             // Empty input or input that is not absolute falls back to the local development URL.
             if (string.IsNullOrWhiteSpace(url)) return "http://localhost:3000";
             var trimmed = url.Trim();
-            if (System.Uri.TryCreate(trimmed, UriKind.Absolute, out var uri))
+            if (Uri.TryCreate(trimmed, UriKind.Absolute, out var uri))
             {
                 bool isLocal = uri.Host.Equals("localhost", StringComparison.OrdinalIgnoreCase) || uri.Host == "127.0.0.1" || uri.Host == "[::1]";
                 if (!isLocal && uri.Scheme == Uri.UriSchemeHttp)
                 {
-                    var builder = new System.UriBuilder(uri)
+                    var builder = new UriBuilder(uri)
                     {
                         Scheme = Uri.UriSchemeHttps,
                         Port = uri.Port == 80 ? 443 : uri.Port

@@ -89,13 +89,13 @@ namespace AutoPrintAgent.Services
         {
             try
             {
-                using var key1 = Registry.CurrentUser.OpenSubKey(@"Software\Microsoft\Windows\CurrentVersion\Run", false);
+                using var userRunKey = Registry.CurrentUser.OpenSubKey(@"Software\Microsoft\Windows\CurrentVersion\Run", false);
                 // The per-user entry is checked first, then the machine-wide one. Any registry
                 // error reads as disabled.
-                if (key1?.GetValue("AutoPrintAgent") != null) return true;
+                if (userRunKey?.GetValue("AutoPrintAgent") != null) return true;
 
-                using var key2 = Registry.LocalMachine.OpenSubKey(@"Software\Microsoft\Windows\CurrentVersion\Run", false);
-                return key2?.GetValue("AutoPrintAgent") != null;
+                using var machineRunKey = Registry.LocalMachine.OpenSubKey(@"Software\Microsoft\Windows\CurrentVersion\Run", false);
+                return machineRunKey?.GetValue("AutoPrintAgent") != null;
             }
             catch
             {

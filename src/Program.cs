@@ -3,8 +3,6 @@ using System.Diagnostics;
 using System.IO;
 using System.IO.Pipes;
 using System.Linq;
-using System.Net.Http;
-using System.Runtime.InteropServices;
 using System.Windows.Forms;
 using AutoPrintAgent.Services;
 using Newtonsoft.Json;

@@ -23,7 +23,7 @@ namespace AutoPrintAgent
             // Logged before any branch so that child print invocations leave a trace too.
             Logger.Log("Main started with args: " + (args != null ? string.Join(" ", args) : "null"));
 
-            // 1. CLI Command Router (for spawning headless child print tasks)
+            // CLI Command Router (for spawning headless child print tasks)
             if (args != null && args.Length > 0)
             {
                 try

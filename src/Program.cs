@@ -59,11 +59,11 @@ namespace AutoPrintAgent
                         return;
                     }
                 }
-                catch (Exception printEx)
+                catch (Exception commandEx)
                 {
                     // Any exception from a command is turned into {"success":false,"error":...}
                     // instead of a crash or dashboard launch.
-                    Console.WriteLine(JsonConvert.SerializeObject(new { success = false, error = printEx.Message }));
+                    Console.WriteLine(JsonConvert.SerializeObject(new { success = false, error = commandEx.Message }));
                     return;
                 }
             }

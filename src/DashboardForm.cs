@@ -81,7 +81,6 @@ namespace AutoPrintAgent
             Place(new Button { Text = "Reject" }, 415, 354, 90).Click += async (s, e) => await DecideOrderAsync("REJECTED");
             LoadPrinters();
 
-
             try
             {
                 showDashboardMessage = NativeMethods.RegisterWindowMessage("AutoPrintAgent_ShowDashboard");
